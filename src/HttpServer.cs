@@ -57,7 +57,7 @@ public class HttpServer
 
         public bool usePassword = false;
 
-        StreamSocket socket;
+        volatile StreamSocket socket;
         public transfer(int cP) { curPort = cP; listen(); }
 
         public void log(string v)
