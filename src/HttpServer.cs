@@ -18,8 +18,6 @@ public class HttpServer
     private StreamSocketListener mListener;
     private bool mIsActive;
     public bool usePassword = false;
-    private string curLogin;
-    private string curPassword;
 
     public bool IsActive
     {
@@ -36,7 +34,7 @@ public class HttpServer
     class transfer
     {
         private int curPort; 
-        private StreamSocketListener listener;
+        public StreamSocketListener listener;
         private bool tIsActive;
         public bool IsActive
         {
@@ -83,12 +81,12 @@ public class HttpServer
         public async void PORT(string addr)
         {
             socket = new StreamSocket();
-            string[] adr = addr.Split(',');
-            int p1, p2;
-            int.TryParse(adr[4], out p1);
-            int.TryParse(adr[5], out p2);
             try
             {
+                string[] adr = addr.Split(',');
+                int p1, p2;
+                int.TryParse(adr[4], out p1);
+                int.TryParse(adr[5], out p2);
                 await socket.ConnectAsync(new Windows.Networking.HostName(string.Format("{0}.{1}.{2}.{3}", adr[0], adr[1], adr[2], adr[3])), (p1 * 256 + p2) + "");
                 Out("200 PORT command successfull");
                 log(curPort + " connect");
@@ -148,6 +146,7 @@ public class HttpServer
                     try
                     {
                         dir = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(fullPath);
+                        await Granted(dir.Path);
                     }
                     catch
                     {
@@ -292,6 +291,7 @@ public class HttpServer
                     try
                     {
                         dir = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(fullPath);
+                        await Granted(dir.Path);
                     }
                     catch
                     {
@@ -410,6 +410,7 @@ public class HttpServer
                     try
                     {
                         dir = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(fullPath);
+                        await Granted(dir.Path);
                     }
                     catch
                     {
@@ -519,6 +520,7 @@ public class HttpServer
                 fulllPath = Path.GetFullPath(fulllPath);
                 log(curPort + " filename: " + fulllPath);
                 StorageFile file = await Windows.Storage.StorageFile.GetFileFromPathAsync(fulllPath);
+                await Granted(file.Path);
 
                 int bufferSize = 8388608;
                 IRandomAccessStreamWithContentType inputStream = await file.OpenReadAsync();
@@ -538,14 +540,14 @@ public class HttpServer
                     }
                     if (filesize >= bufferSize)
                     {
-                        ins.Read(buf, 0, bufferSize);
+                        ins.ReadExactly(buf, 0, bufferSize);
                         filesize -= bufferSize;
                     }
                     else
                     {
                         uint fsize = Convert.ToUInt32(filesize);
                         buf = new byte[fsize];
-                        ins.Read(buf, 0, (int)fsize);
+                        ins.ReadExactly(buf, 0, (int)fsize);
                         filesize = 0;
                     }
                     mWriter.WriteBytes(buf);
@@ -570,7 +572,7 @@ public class HttpServer
             }
             socket.Dispose();
             socket = null;
-            mWriter.Dispose();
+            mWriter?.Dispose();
             if (Abort)
             {
                 Abort=false;
@@ -583,24 +585,25 @@ public class HttpServer
             Out("150 Opening Binary mode data connection for STOR file");
             while (socket == null) ;
             string fulllPath;
-            if (curArg.Contains(":"))
-            {
-                fulllPath = curArg.Substring(curArg.IndexOf(":") - 1).Replace("/", @"\");
-            }
-            else if (curArg.StartsWith(@"/"))
-            {
-                fulllPath = @"C:\Data\Users\Public" + curArg;
-            }
-            else
-            {
-                fulllPath = fullPath + "/" + curArg;
-            }
             DataReader mReader = new DataReader(socket.InputStream);
             try
             {
+                if (curArg.Contains(":"))
+                {
+                    fulllPath = curArg.Substring(curArg.IndexOf(":") - 1).Replace("/", @"\");
+                }
+                else if (curArg.StartsWith(@"/"))
+                {
+                    fulllPath = @"C:\Data\Users\Public" + curArg;
+                }
+                else
+                {
+                    fulllPath = fullPath + "/" + curArg;
+                }
                 fulllPath = Path.GetFullPath(fulllPath);
                 log(curPort + " filename: " + fulllPath);
                 StorageFolder folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(fulllPath));
+                await Granted(folder.Path);
                 StorageFile file = await folder.CreateFileAsync(Path.GetFileName(fulllPath), CreationCollisionOption.ReplaceExisting);
                 uint bufferSize = 8388608;
 
@@ -651,24 +654,25 @@ public class HttpServer
             Out("150 Opening Binary mode data connection for APPEND file");
             while (socket == null) ;
             string fulllPath;
-            if (curArg.Contains(":"))
-            {
-                fulllPath = curArg.Substring(curArg.IndexOf(":") - 1).Replace("/", @"\");
-            }
-            else if (curArg.StartsWith(@"/"))
-            {
-                fulllPath = @"C:\Data\Users\Public" + curArg;
-            }
-            else
-            {
-                fulllPath = fullPath + "/" + curArg;
-            }
             DataReader mReader = new DataReader(socket.InputStream);
             try
             {
+                if (curArg.Contains(":"))
+                {
+                    fulllPath = curArg.Substring(curArg.IndexOf(":") - 1).Replace("/", @"\");
+                }
+                else if (curArg.StartsWith(@"/"))
+                {
+                    fulllPath = @"C:\Data\Users\Public" + curArg;
+                }
+                else
+                {
+                    fulllPath = fullPath + "/" + curArg;
+                }
                 fulllPath = Path.GetFullPath(fulllPath);
                 log(curPort + " filename: " + fulllPath);
                 StorageFile file = await Windows.Storage.StorageFile.GetFileFromPathAsync(fulllPath);
+                await Granted(file.Path);
                 uint bufferSize = 8388608;
                 IRandomAccessStream outputStream = await file.OpenAsync(FileAccessMode.ReadWrite);
                 Stream os = outputStream.AsStreamForWrite();
@@ -770,6 +774,26 @@ public class HttpServer
         }
     }
 
+    // Throws unless the path lies in a folder the user granted.
+    static async System.Threading.Tasks.Task Granted(string path)
+    {
+        foreach (AccessListEntry entry in StorageApplicationPermissions.FutureAccessList.Entries)
+        {
+            try
+            {
+                StorageFolder folder = await StorageApplicationPermissions.FutureAccessList.GetFolderAsync(entry.Token);
+                if ((path + @"\").StartsWith(folder.Path.TrimEnd('\\') + @"\", StringComparison.Ordinal))
+                {
+                    return;
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+        throw new UnauthorizedAccessException("Access is denied.");
+    }
+
     async void mListener_ConnectionReceived(StreamSocketListener sender, StreamSocketListenerConnectionReceivedEventArgs args)
     {
         int curP = port;
@@ -792,6 +816,8 @@ public class HttpServer
         IStorageItem xf = null;
 
         string loc_addr = socket.Information.LocalAddress.DisplayName.Replace(".", ",");
+        string curLogin = null;
+        string curPassword = null;
 
         do
         {
@@ -808,6 +834,7 @@ public class HttpServer
                     else
                     {
                         trans.log(curP + " return");
+                        trans.listener.Dispose();
                         socket.Dispose();
                         socket = null;
                         return;
@@ -816,6 +843,7 @@ public class HttpServer
                 catch (Exception ee)
                 {
                     trans.log(curP + " #1 " + ee.Message);
+                    trans.listener.Dispose();
                     return;
                 }
                 if (curB == 10)
@@ -838,7 +866,7 @@ public class HttpServer
             {
                 if (this.usePassword)
                 {
-                    if (this.passwordtext != this.curPassword || this.logintext != this.curLogin)
+                    if (this.passwordtext != curPassword || this.logintext != curLogin)
                     {
                         trans.Out("530 not logged in.");
                         continue;
@@ -859,13 +887,13 @@ public class HttpServer
             {
                 case "USER":
                     trans.Out("331 User name okay");
-                    this.curLogin =  trans.curArg;
+                    curLogin =  trans.curArg;
                     break;
                 case "PASS":
-                    this.curPassword =  trans.curArg;
+                    curPassword =  trans.curArg;
                     if (this.usePassword)
                     {
-                        if (this.passwordtext != this.curPassword || this.logintext != this.curLogin)
+                        if (this.passwordtext != curPassword || this.logintext != curLogin)
                         {
                             trans.Out("530 not logged in");
                             continue;
@@ -962,28 +990,29 @@ public class HttpServer
                     trans.Out("250 CDUP command successful.");
                     break;
                 case "MKD":
-                    if (trans.curArg.Contains(":"))
+                    try
                     {
-                        xfPath = trans.curArg.Substring(trans.curArg.IndexOf(":") - 1).Replace("/", @"\");
-                    }
-                    else
-                    {
-                        if (Path.IsPathRooted(trans.curArg))
+                        if (trans.curArg.Contains(":"))
                         {
-                            xfPath = @"C:\Data\Users\Public" + trans.curArg;
+                            xfPath = trans.curArg.Substring(trans.curArg.IndexOf(":") - 1).Replace("/", @"\");
                         }
                         else
                         {
-                            xfPath = trans.fullPath + "/" + trans.curArg;
+                            if (Path.IsPathRooted(trans.curArg))
+                            {
+                                xfPath = @"C:\Data\Users\Public" + trans.curArg;
+                            }
+                            else
+                            {
+                                xfPath = trans.fullPath + "/" + trans.curArg;
+                            }
                         }
-                    }
-                    if (xfPath.Contains(":"))
-                    {
-                        xfPath = xfPath.Substring(xfPath.IndexOf(":") - 1);
-                    }
-                    try
-                    {
+                        if (xfPath.Contains(":"))
+                        {
+                            xfPath = xfPath.Substring(xfPath.IndexOf(":") - 1);
+                        }
                         StorageFolder folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(xfPath));
+                        await Granted(folder.Path);
                         await folder.CreateFolderAsync(Path.GetFileName(xfPath), CreationCollisionOption.OpenIfExists);
                         trans.Out("257 Ok");
                     }
@@ -993,29 +1022,31 @@ public class HttpServer
                     }
                     break;
                 case "RNFR":
-                    if (trans.curArg.Contains(":"))
+                    try
                     {
-                        xfPath = trans.curArg.Substring(trans.curArg.IndexOf(":") - 1);
-                    }
-                    else
-                    {
-                        if (Path.IsPathRooted(trans.curArg))
+                        if (trans.curArg.Contains(":"))
                         {
-                            xfPath = @"C:\Data\Users\Public" + trans.curArg;
+                            xfPath = trans.curArg.Substring(trans.curArg.IndexOf(":") - 1);
                         }
                         else
                         {
-                            xfPath = trans.fullPath + "/" + trans.curArg;
+                            if (Path.IsPathRooted(trans.curArg))
+                            {
+                                xfPath = @"C:\Data\Users\Public" + trans.curArg;
+                            }
+                            else
+                            {
+                                xfPath = trans.fullPath + "/" + trans.curArg;
+                            }
                         }
-                    }
-                    if (xfPath.Contains(":"))
-                    {
-                        xfPath = xfPath.Substring(xfPath.IndexOf(":") - 1);
-                    }
-                    try
-                    {
+                        if (xfPath.Contains(":"))
+                        {
+                            xfPath = xfPath.Substring(xfPath.IndexOf(":") - 1);
+                        }
                         StorageFolder folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(xfPath));
-                        xf = await folder.GetItemAsync(Path.GetFileName(xfPath));
+                        IStorageItem item = await folder.GetItemAsync(Path.GetFileName(xfPath));
+                        await Granted(item.Path);
+                        xf = item;
                         trans.Out("350 Are you kidding?");
                     }
                     catch (Exception e)
@@ -1035,28 +1066,29 @@ public class HttpServer
                     }
                     break;
                 case "RMD":
-                    if (trans.curArg.Contains(":"))
+                    try
                     {
-                        xfPath = trans.curArg.Substring(trans.curArg.IndexOf(":") - 1);
-                    }
-                    else
-                    {
-                        if (Path.IsPathRooted(trans.curArg))
+                        if (trans.curArg.Contains(":"))
                         {
-                            xfPath = @"C:\Data\Users\Public" + trans.curArg;
+                            xfPath = trans.curArg.Substring(trans.curArg.IndexOf(":") - 1);
                         }
                         else
                         {
-                            xfPath = trans.fullPath + "/" + trans.curArg;
+                            if (Path.IsPathRooted(trans.curArg))
+                            {
+                                xfPath = @"C:\Data\Users\Public" + trans.curArg;
+                            }
+                            else
+                            {
+                                xfPath = trans.fullPath + "/" + trans.curArg;
+                            }
                         }
-                    }
-                    if (xfPath.Contains(":"))
-                    {
-                        xfPath = xfPath.Substring(xfPath.IndexOf(":") - 1);
-                    }
-                    try
-                    {
+                        if (xfPath.Contains(":"))
+                        {
+                            xfPath = xfPath.Substring(xfPath.IndexOf(":") - 1);
+                        }
                         StorageFolder folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(xfPath.Replace("/", @"\").Replace(@"\\", @"\"));
+                        await Granted(folder.Path);
                         await folder.DeleteAsync();
                         trans.Out("250 Ok");
                     }
@@ -1066,24 +1098,25 @@ public class HttpServer
                     }
                     break;
                 case "DELE":
-                    if (trans.curArg.Contains(":"))
+                    try
                     {
-                        xfPath = trans.curArg.Substring(trans.curArg.IndexOf(":") - 1);
-                    }
-                    else
-                    {
-                        if (Path.IsPathRooted(trans.curArg))
+                        if (trans.curArg.Contains(":"))
                         {
-                            xfPath = @"C:\Data\Users\Public" + trans.curArg;
+                            xfPath = trans.curArg.Substring(trans.curArg.IndexOf(":") - 1);
                         }
                         else
                         {
-                            xfPath = trans.fullPath + "/" + trans.curArg;
+                            if (Path.IsPathRooted(trans.curArg))
+                            {
+                                xfPath = @"C:\Data\Users\Public" + trans.curArg;
+                            }
+                            else
+                            {
+                                xfPath = trans.fullPath + "/" + trans.curArg;
+                            }
                         }
-                    }
-                    try
-                    {
                         StorageFile file = await Windows.Storage.StorageFile.GetFileFromPathAsync(xfPath.Replace("/", @"\").Replace(@"\\", @"\"));
+                        await Granted(file.Path);
                         await file.DeleteAsync();
                         trans.Out("250 Ok");
                     }
@@ -1104,6 +1137,10 @@ public class HttpServer
                         if (trans.curArg == "..")
                         {
                             trans.curDir = trans.curDir.Remove(trans.curDir.Remove(trans.curDir.Length - 1).LastIndexOf("/") + 1);
+                            if (trans.curDir == "")
+                            {
+                                trans.curDir = "/";
+                            }
                         }
                         else
                         {
@@ -1149,6 +1186,7 @@ public class HttpServer
                         else
                         {
                         StorageFolder curFile = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(trans.fullPath);
+                        await Granted(curFile.Path);
                         }
                         trans.Out("250 CWD command successful.");
                     }
@@ -1160,24 +1198,25 @@ public class HttpServer
                     }
                     break;
                 case "SIZE":
-                    if (trans.curArg.Contains(":"))
+                    try
                     {
-                        xfPath = trans.curArg.Substring(trans.curArg.IndexOf(":") - 1);
-                    }
-                    else
-                    {
-                        if (Path.IsPathRooted(trans.curArg))
+                        if (trans.curArg.Contains(":"))
                         {
-                            xfPath = @"C:\Data\Users\Public" + trans.curArg;
+                            xfPath = trans.curArg.Substring(trans.curArg.IndexOf(":") - 1);
                         }
                         else
                         {
-                            xfPath = trans.fullPath + "/" + trans.curArg;
+                            if (Path.IsPathRooted(trans.curArg))
+                            {
+                                xfPath = @"C:\Data\Users\Public" + trans.curArg;
+                            }
+                            else
+                            {
+                                xfPath = trans.fullPath + "/" + trans.curArg;
+                            }
                         }
-                    }
-                    try
-                    {
                         StorageFile file = await Windows.Storage.StorageFile.GetFileFromPathAsync(xfPath.Replace("/", @"\").Replace(@"\\", @"\"));
+                        await Granted(file.Path);
                         Windows.Storage.FileProperties.BasicProperties bp = await file.GetBasicPropertiesAsync();
                         trans.Out("213 " + bp.Size);
                     }
@@ -1188,25 +1227,26 @@ public class HttpServer
                     break;
                 case "MLST":
 
-                    if (trans.curArg.Contains(":"))
+                    try
                     {
-                        xfPath = trans.curArg.Substring(trans.curArg.IndexOf(":") - 1);
-                    }
-                    else
-                    {
-                        if (Path.IsPathRooted(trans.curArg))
+                        if (trans.curArg.Contains(":"))
                         {
-                            xfPath = @"C:\Data\Users\Public" + trans.curArg;
+                            xfPath = trans.curArg.Substring(trans.curArg.IndexOf(":") - 1);
                         }
                         else
                         {
-                            xfPath = trans.fullPath + "/" + trans.curArg;
+                            if (Path.IsPathRooted(trans.curArg))
+                            {
+                                xfPath = @"C:\Data\Users\Public" + trans.curArg;
+                            }
+                            else
+                            {
+                                xfPath = trans.fullPath + "/" + trans.curArg;
+                            }
                         }
-                    }
-                    try
-                    {
                         StorageFolder folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(xfPath));
                         IStorageItem item = await folder.GetItemAsync(Path.GetFileName(xfPath));
+                        await Granted(item.Path);
                         Windows.Storage.FileProperties.BasicProperties bp = await item.GetBasicPropertiesAsync();
                         string curPM = bp.DateModified.UtcDateTime.ToString(@"yyyyMMddHHmmss; ");
                         string curPC = bp.ItemDate.UtcDateTime.ToString(@"yyyyMMddHHmmss;");
@@ -1271,10 +1311,17 @@ public class HttpServer
                     {
                         foreach (AccessListEntry entry in StorageApplicationPermissions.FutureAccessList.Entries)
                         {
-                            StorageFolder folder = await StorageApplicationPermissions.FutureAccessList.GetFolderAsync(entry.Token);
-                            if ((folder.Path + @"\").StartsWith(MFP))
+                            try
                             {
-                                bE = true;
+                                StorageFolder folder = await StorageApplicationPermissions.FutureAccessList.GetFolderAsync(entry.Token);
+                                if ((folder.Path + @"\").StartsWith(MFP))
+                                {
+                                    bE = true;
+                                }
+                            }
+                            catch (Exception)
+                            {
+                                StorageApplicationPermissions.FutureAccessList.Remove(entry.Token);
                             }
                         }
                         if (!bE)
@@ -1282,6 +1329,7 @@ public class HttpServer
                             try
                             {
                                 StorageFolder curFile = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(MFP);
+                                await Granted(curFile.Path);
                             }
                             catch (Exception e)
                             {
@@ -1320,6 +1368,7 @@ public class HttpServer
             }
             st = null;
         } while (!bRet);
+        trans.listener.Dispose();
         socket.Dispose();
         socket = null;
     }

@@ -44,12 +44,28 @@ namespace Windows.Storage
     {
         internal readonly string LocalPath;
 
-        // Read from the drive letter on, as Path.GetFullPath on Linux puts the working directory before it.
+        // Read from the drive letter on, as Path.GetFullPath on Linux puts the working directory before it;
+        // .. goes up a folder, as on Windows, and not above the drive.
         internal StorageItem(string path)
         {
             int drive = path.IndexOf(":") - 1;
             string letter = path.Substring(drive, 1);
-            string[] parts = path.Substring(drive + 2).Split('/', '\\').Where(part => part != "" && part != ".").ToArray();
+            if (!char.IsLetter(letter[0]))
+            {
+                throw new ArgumentException("The path is not valid: " + path);
+            }
+            List<string> parts = new List<string>();
+            foreach (string part in path.Substring(drive + 2).Split('/', '\\').Where(part => part != "" && part != "."))
+            {
+                if (part != "..")
+                {
+                    parts.Add(part);
+                }
+                else if (parts.Count > 0)
+                {
+                    parts.RemoveAt(parts.Count - 1);
+                }
+            }
             Path = letter + @":\" + string.Join(@"\", parts);
             string root = Environment.GetEnvironmentVariable("STORAGE_ROOT") ?? Directory.GetCurrentDirectory();
             LocalPath = System.IO.Path.Combine(new[] { root, letter }.Concat(parts).ToArray());
@@ -73,6 +89,16 @@ namespace Windows.Storage
         public abstract bool IsOfType(StorageItemTypes type);
 
         public abstract Task RenameAsync(string desiredName);
+
+        // A name below this folder, as on the phone: no part of it goes up.
+        internal string Child(string name)
+        {
+            if (name.Split('/', '\\').Contains(".."))
+            {
+                throw new ArgumentException("The name is not valid: " + name);
+            }
+            return Path + @"\" + name;
+        }
 
         // A new name stays in the same folder, as on the phone.
         internal string Renamed(string desiredName)
@@ -115,7 +141,7 @@ namespace Windows.Storage
 
         public async Task<IStorageItem> GetItemAsync(string name)
         {
-            StorageFolder folder = new StorageFolder(Path + @"\" + name);
+            StorageFolder folder = new StorageFolder(Child(name));
             if (Directory.Exists(folder.LocalPath))
             {
                 return folder;
@@ -125,7 +151,7 @@ namespace Windows.Storage
 
         public async Task<StorageFile> CreateFileAsync(string desiredName, CreationCollisionOption options)
         {
-            StorageFile file = new StorageFile(Path + @"\" + desiredName);
+            StorageFile file = new StorageFile(Child(desiredName));
             if (options == CreationCollisionOption.ReplaceExisting || !File.Exists(file.LocalPath))
             {
                 File.Create(file.LocalPath).Dispose();
@@ -135,7 +161,7 @@ namespace Windows.Storage
 
         public async Task<StorageFolder> CreateFolderAsync(string desiredName, CreationCollisionOption options)
         {
-            StorageFolder folder = new StorageFolder(Path + @"\" + desiredName);
+            StorageFolder folder = new StorageFolder(Child(desiredName));
             Directory.CreateDirectory(folder.LocalPath);
             return folder;
         }

@@ -22,6 +22,8 @@ namespace FTP_server_3.Tests
             Directory.CreateDirectory(Local("C/Data/Users/Public/Music/sub"));
             Directory.CreateDirectory(Local("C/Data/Users/Public/Pictures"));
             Directory.CreateDirectory(Local("D"));
+            Directory.CreateDirectory(Local("C/Data/Users/Public/Documents"));
+            File.WriteAllText(Local("C/Data/Users/Public/Documents/secret.txt"), "private");
             File.WriteAllText(Local("C/Data/Users/Public/Music/a.txt"), "hello");
             File.WriteAllText(Local("C/Data/Users/Public/Music/b.txt"), "bb");
             Environment.SetEnvironmentVariable("STORAGE_ROOT", Root);
@@ -91,6 +93,15 @@ namespace FTP_server_3.Tests
         {
             Write(command);
             return Reply();
+        }
+
+        // A command on a session of its own: an error reply may run on past its first line.
+        public static string Alone(string command)
+        {
+            using (Session session = new Session())
+            {
+                return session.Send(command);
+            }
         }
 
         public TcpClient Passive()
