@@ -524,7 +524,7 @@ public class HttpServer
 
                 int bufferSize = 8388608;
                 IRandomAccessStreamWithContentType inputStream = await file.OpenReadAsync();
-                long filesize = (long)((FileRandomAccessStream)(object)inputStream).Size;
+                long filesize = (long)inputStream.Size;
                 filesize -= Rest;
                 Stream ins = inputStream.AsStreamForRead();
 

@@ -30,6 +30,7 @@ namespace Windows.Storage.Streams
 
     public interface IRandomAccessStream : IInputStream, IOutputStream
     {
+        ulong Size { get; }
     }
 
     public interface IRandomAccessStreamWithContentType : IRandomAccessStream
