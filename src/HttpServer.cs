@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -1169,9 +1168,8 @@ public class HttpServer
                                     bExist = true;
                                 }
                             }
-                            catch (Exception ee)
+                            catch (Exception)
                             {
-                                new StackTrace(ee, true).GetFrame(0).GetFileLineNumber();
                                 StorageApplicationPermissions.FutureAccessList.Remove(entry.Token);
                             }
                         }
