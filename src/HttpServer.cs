@@ -1176,15 +1176,10 @@ public class HttpServer
                     }
                     try
                     {
-                        if (
-                        (trans.fullPath == @"C:\Data\Users\Public\") ||
-                        (bExist)
-                        )
-                        {}
-                        else
+                        if (trans.fullPath != @"C:\Data\Users\Public\" && !bExist)
                         {
-                        StorageFolder curFile = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(trans.fullPath);
-                        await Granted(curFile.Path);
+                            StorageFolder curFile = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(trans.fullPath);
+                            await Granted(curFile.Path);
                         }
                         trans.Out("250 CWD command successful.");
                     }
