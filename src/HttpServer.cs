@@ -141,7 +141,7 @@ public class HttpServer
                 }
                 else
                 {
-                    bool bExist = false;
+                    bool bNoAccess = false;
                     try
                     {
                         dir = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(fullPath);
@@ -149,9 +149,9 @@ public class HttpServer
                     }
                     catch
                     {
-                        bExist = true;
+                        bNoAccess = true;
                     }
-                    if (bExist)
+                    if (bNoAccess)
                     {
                         foreach (AccessListEntry entry in StorageApplicationPermissions.FutureAccessList.Entries)
                         {
@@ -286,7 +286,7 @@ public class HttpServer
                 }
                 else
                 {
-                    bool bExist = false;
+                    bool bNoAccess = false;
                     try
                     {
                         dir = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(fullPath);
@@ -294,9 +294,9 @@ public class HttpServer
                     }
                     catch
                     {
-                        bExist = true;
+                        bNoAccess = true;
                     }
-                    if (bExist)
+                    if (bNoAccess)
                     {
                         foreach (AccessListEntry entry in StorageApplicationPermissions.FutureAccessList.Entries)
                         {
@@ -405,7 +405,7 @@ public class HttpServer
                 }
                 else
                 {
-                    bool bExist = false;
+                    bool bNoAccess = false;
                     try
                     {
                         dir = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(fullPath);
@@ -413,9 +413,9 @@ public class HttpServer
                     }
                     catch
                     {
-                        bExist = true;
+                        bNoAccess = true;
                     }
-                    if (bExist)
+                    if (bNoAccess)
                     {
                         foreach (AccessListEntry entry in StorageApplicationPermissions.FutureAccessList.Entries)
                         {
@@ -500,25 +500,25 @@ public class HttpServer
             DataWriter mWriter = null;
             try
             {
-                string fulllPath;
+                string filePath;
                 log(curPort + " curArg: " + curArg);
                 if (curArg.Contains(":"))
                 {
-                    fulllPath = curArg.Substring(curArg.IndexOf(":") - 1).Replace("/", @"\");
+                    filePath = curArg.Substring(curArg.IndexOf(":") - 1).Replace("/", @"\");
                 }
                 else if (curArg.StartsWith(@"/"))
                 {
-                    fulllPath = @"C:\Data\Users\Public" + curArg;
+                    filePath = @"C:\Data\Users\Public" + curArg;
                 }
                 else
                 {
-                    fulllPath = fullPath + "/" + curArg;
+                    filePath = fullPath + "/" + curArg;
                 }
                 mWriter = new DataWriter(socket.OutputStream);
 
-                fulllPath = Path.GetFullPath(fulllPath);
-                log(curPort + " filename: " + fulllPath);
-                StorageFile file = await Windows.Storage.StorageFile.GetFileFromPathAsync(fulllPath);
+                filePath = Path.GetFullPath(filePath);
+                log(curPort + " filename: " + filePath);
+                StorageFile file = await Windows.Storage.StorageFile.GetFileFromPathAsync(filePath);
                 await Granted(file.Path);
 
                 int bufferSize = 8388608;
@@ -583,27 +583,27 @@ public class HttpServer
         {
             Out("150 Opening Binary mode data connection for STOR file");
             while (socket == null) ;
-            string fulllPath;
+            string filePath;
             DataReader mReader = new DataReader(socket.InputStream);
             try
             {
                 if (curArg.Contains(":"))
                 {
-                    fulllPath = curArg.Substring(curArg.IndexOf(":") - 1).Replace("/", @"\");
+                    filePath = curArg.Substring(curArg.IndexOf(":") - 1).Replace("/", @"\");
                 }
                 else if (curArg.StartsWith(@"/"))
                 {
-                    fulllPath = @"C:\Data\Users\Public" + curArg;
+                    filePath = @"C:\Data\Users\Public" + curArg;
                 }
                 else
                 {
-                    fulllPath = fullPath + "/" + curArg;
+                    filePath = fullPath + "/" + curArg;
                 }
-                fulllPath = Path.GetFullPath(fulllPath);
-                log(curPort + " filename: " + fulllPath);
-                StorageFolder folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(fulllPath));
+                filePath = Path.GetFullPath(filePath);
+                log(curPort + " filename: " + filePath);
+                StorageFolder folder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(Path.GetDirectoryName(filePath));
                 await Granted(folder.Path);
-                StorageFile file = await folder.CreateFileAsync(Path.GetFileName(fulllPath), CreationCollisionOption.ReplaceExisting);
+                StorageFile file = await folder.CreateFileAsync(Path.GetFileName(filePath), CreationCollisionOption.ReplaceExisting);
                 uint bufferSize = 8388608;
 
                 IRandomAccessStream outputStream = await file.OpenAsync(FileAccessMode.ReadWrite);
@@ -652,25 +652,25 @@ public class HttpServer
         {
             Out("150 Opening Binary mode data connection for APPEND file");
             while (socket == null) ;
-            string fulllPath;
+            string filePath;
             DataReader mReader = new DataReader(socket.InputStream);
             try
             {
                 if (curArg.Contains(":"))
                 {
-                    fulllPath = curArg.Substring(curArg.IndexOf(":") - 1).Replace("/", @"\");
+                    filePath = curArg.Substring(curArg.IndexOf(":") - 1).Replace("/", @"\");
                 }
                 else if (curArg.StartsWith(@"/"))
                 {
-                    fulllPath = @"C:\Data\Users\Public" + curArg;
+                    filePath = @"C:\Data\Users\Public" + curArg;
                 }
                 else
                 {
-                    fulllPath = fullPath + "/" + curArg;
+                    filePath = fullPath + "/" + curArg;
                 }
-                fulllPath = Path.GetFullPath(fulllPath);
-                log(curPort + " filename: " + fulllPath);
-                StorageFile file = await Windows.Storage.StorageFile.GetFileFromPathAsync(fulllPath);
+                filePath = Path.GetFullPath(filePath);
+                log(curPort + " filename: " + filePath);
+                StorageFile file = await Windows.Storage.StorageFile.GetFileFromPathAsync(filePath);
                 await Granted(file.Path);
                 uint bufferSize = 8388608;
                 IRandomAccessStream outputStream = await file.OpenAsync(FileAccessMode.ReadWrite);
@@ -738,9 +738,9 @@ public class HttpServer
             {
                 await mWriter.StoreAsync();
             }
-            catch(Exception eeee)
+            catch(Exception e)
             {
-                log("Out ERROR: "+eeee.Message);
+                log("Out ERROR: "+e.Message);
             }
         }
 
